@@ -50,7 +50,7 @@ namespace GalnoNo
 
             Rectangle textRect = new Rectangle(r.Right + 10, 0, Width - r.Right - 10, Height);
             TextRenderer.DrawText(g, Text, Font, textRect, Theme.TextPrimary,
-                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+                TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
     }
 }

@@ -813,8 +813,9 @@ namespace GalnoNo
         private static void CreateShortcut(string shortcutPath, string targetPath, string workingDir, string iconPath, string description, string arguments = null)
         {
             // Without the WScript.Shell COM class the shortcut is skipped silently, not reported
-            // as an error.
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            // as an error; a lookup that throws (Mono has no COM activation) counts as missing.
+            Type shellType = null;
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch { }
             if (shellType == null) return;
 
             object shell = Activator.CreateInstance(shellType);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace TorneDex
 {
@@ -14,8 +15,15 @@ namespace TorneDex
     {
         private static readonly Dictionary<string, Assembly> Loaded = new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>
+        /// Program.Main calls this first thing, which is early enough for .NET. Mono, though, loads
+        /// the WebView2 assembly when it compiles Main (to lay out MainForm), so this also runs as
+        /// the module initializer, before any code of AllaLia.exe. Subscribing twice is harmless.
+        /// </summary>
+        [ModuleInitializer]
         public static void Initialize()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= OnAssemblyResolve;
             AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
         }
 
@@ -84,5 +92,14 @@ namespace TorneDex
                 }
             }
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    // .NET Framework's class library lacks the attribute; the compiler only needs its name.
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }

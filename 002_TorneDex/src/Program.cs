@@ -22,7 +22,7 @@ namespace TorneDex
                     {
                         openDevTools = true;
                     }
-                    else if (!string.IsNullOrWhiteSpace(arg) && (arg.StartsWith("https://allalia.in", StringComparison.OrdinalIgnoreCase)))
+                    else if (!string.IsNullOrWhiteSpace(arg) && (arg.StartsWith("https://allalia.example", StringComparison.OrdinalIgnoreCase)))
                     {
                         startUrl = arg;
                     }
@@ -32,7 +32,7 @@ namespace TorneDex
                         string trimmed = payload.TrimEnd('/');
                         if (!string.Equals(trimmed, "focus", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(trimmed))
                         {
-                            startUrl = "https://allalia.in/" + trimmed;
+                            startUrl = "https://allalia.example/" + trimmed;
                         }
                     }
                 }
