@@ -179,9 +179,10 @@ namespace Microsoft.Web.WebView2.Core
     {
         private readonly Control _view;
         private readonly SynchronizationContext _ui;
-        private readonly object _scriptLock = new object();
+        private readonly object _recordLock = new object();
         private readonly List<string> _documentScripts = new List<string>();
         private readonly List<string> _executedScripts = new List<string>();
+        private readonly List<string> _navigations = new List<string>();
         private Action _lastNavigation;
         private int _navigationId;
 
@@ -201,16 +202,22 @@ namespace Microsoft.Web.WebView2.Core
         /// <summary>Stand-in only: the page as the control shows it, in plain text.</summary>
         public string PageText { get; private set; }
 
+        /// <summary>Stand-in only: every address navigated to, in order; a string page is about:blank.</summary>
+        public string[] Navigations
+        {
+            get { lock (_recordLock) return _navigations.ToArray(); }
+        }
+
         /// <summary>Stand-in only: the scripts added to run on every document, in order.</summary>
         public string[] DocumentScripts
         {
-            get { lock (_scriptLock) return _documentScripts.ToArray(); }
+            get { lock (_recordLock) return _documentScripts.ToArray(); }
         }
 
         /// <summary>Stand-in only: every script ExecuteScriptAsync was asked to run, in order.</summary>
         public string[] ExecutedScripts
         {
-            get { lock (_scriptLock) return _executedScripts.ToArray(); }
+            get { lock (_recordLock) return _executedScripts.ToArray(); }
         }
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
@@ -239,6 +246,7 @@ namespace Microsoft.Web.WebView2.Core
             int id = ++_navigationId;
             _lastNavigation = () => Navigate(uri);
             Source = uri;
+            lock (_recordLock) _navigations.Add(uri);
 
             Task.Run(() => Fetch(target)).ContinueWith(fetch => _ui.Post(delegate
             {
@@ -264,6 +272,7 @@ namespace Microsoft.Web.WebView2.Core
             int id = ++_navigationId;
             _lastNavigation = () => NavigateToString(htmlContent);
             Source = "about:blank";
+            lock (_recordLock) _navigations.Add(Source);
             _ui.Post(delegate
             {
                 if (id != _navigationId) return;
@@ -335,7 +344,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             string line = Regex.Replace(javaScript, @"\s+", " ");
             Console.WriteLine("[WebView2 stand-in] " + kind + ": " + (line.Length > 160 ? line.Substring(0, 157) + "..." : line));
-            lock (_scriptLock)
+            lock (_recordLock)
             {
                 list.Add(javaScript);
                 return list.Count;
