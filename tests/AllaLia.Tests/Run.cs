@@ -41,10 +41,13 @@ namespace AllaLia.Tests
             get { return Path.Combine(DataHome, "AllaLia"); }
         }
 
-        /// <summary>Runs Main on a new STA thread, as Windows starts a program.</summary>
+        /// <summary>
+        /// Runs Main on a new STA thread, as Windows starts a program; done once the thread has
+        /// ended, and with it the program's hold on its single-instance mutex.
+        /// </summary>
         public static Task Main(Type programType, params string[] args)
         {
-            TaskCompletionSource<bool> done = new TaskCompletionSource<bool>();
+            Exception error = null;
             Thread thread = new Thread(() =>
             {
                 try
@@ -52,17 +55,20 @@ namespace AllaLia.Tests
                     WindowsFormsSynchronizationContext.AutoInstall = false;
                     SynchronizationContext.SetSynchronizationContext(new ThreadContext());
                     programType.Assembly.EntryPoint.Invoke(null, new object[] { args });
-                    done.SetResult(true);
                 }
                 catch (Exception ex)
                 {
-                    done.SetException(ex);
+                    error = ex;
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            return done.Task;
+            return Task.Run(() =>
+            {
+                thread.Join();
+                if (error != null) throw error;
+            });
         }
 
         /// <summary>
