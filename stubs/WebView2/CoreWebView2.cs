@@ -197,7 +197,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; private set; }
         public string DocumentTitle { get; private set; }
-        public string Source { get; private set; }
 
         /// <summary>Stand-in only: the page as the control shows it, in plain text.</summary>
         public string PageText { get; private set; }
@@ -245,7 +244,6 @@ namespace Microsoft.Web.WebView2.Core
             Uri target = new Uri(uri);
             int id = ++_navigationId;
             _lastNavigation = () => Navigate(uri);
-            Source = uri;
             lock (_recordLock) _navigations.Add(uri);
 
             Task.Run(() => Fetch(target)).ContinueWith(fetch => _ui.Post(delegate
@@ -271,8 +269,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             int id = ++_navigationId;
             _lastNavigation = () => NavigateToString(htmlContent);
-            Source = "about:blank";
-            lock (_recordLock) _navigations.Add(Source);
+            lock (_recordLock) _navigations.Add("about:blank");
             _ui.Post(delegate
             {
                 if (id != _navigationId) return;
