@@ -49,7 +49,9 @@ namespace AllaLia.Tests
 
         private void Quit()
         {
-            Assert.True(Run.Send("QUIT"));
+            // QUIT can land on a server that an earlier window of this process left behind, so it
+            // is sent until the app has ended.
+            Run.Until(() => _main.IsCompleted || (Run.Send("QUIT", 1000) && _main.Wait(1000)), 15);
             Ended();
         }
 
