@@ -791,72 +791,81 @@ namespace TorneDex
                         {
                             client.ReceiveTimeout = 5000;
                             client.SendTimeout = 5000;
-                            using (NetworkStream stream = client.GetStream())
+                            // A client that sends no complete request before the timeout, or
+                            // that goes away before its answer is written, ends only its own
+                            // connection. The listener waits for the real callback.
+                            try
                             {
-                                string pathAndQuery;
-                                string rawPayload = ReadHttpPayload(stream, out pathAndQuery);
-
-                                if (!pathAndQuery.StartsWith("/auth-callback", StringComparison.OrdinalIgnoreCase))
+                                using (NetworkStream stream = client.GetStream())
                                 {
-                                    WriteHttpResponse(stream, 404, "Not Found", "text/plain", "Not found");
-                                    // Requests to other paths, such as a browser asking for a
-                                    // favicon, get a 404 and do not end the flow. The listener
-                                    // waits for the real callback.
-                                    continue;
-                                }
+                                    string pathAndQuery;
+                                    string rawPayload = ReadHttpPayload(stream, out pathAndQuery);
 
-                                Dictionary<string, string> fields = ParseFormEncoded(rawPayload);
-                                string queryState = fields.ContainsKey("state") ? fields["state"] : "";
-                                // The callback must echo the random state issued for this flow. An
-                                // ordinal match is required, and a mismatch is rejected without
-                                // ending the listener.
-                                if (!string.Equals(queryState, state, StringComparison.Ordinal))
-                                {
-                                    WriteHttpResponse(stream, 400, "Bad Request", "text/plain", "Invalid state");
-                                    continue;
-                                }
-
-                                bool cancelled = fields.ContainsKey("cancelled") && fields["cancelled"] == "1";
-                                string idToken = fields.ContainsKey("idToken") ? fields["idToken"] : "";
-                                string accessToken = fields.ContainsKey("accessToken") ? fields["accessToken"] : "";
-
-                                string html = cancelled
-                                    ? BuildBrowserCallbackHtml(true, "Sign-in Cancelled",
-                                        "You cancelled sign-in. You can return to AllaLia and try again anytime.")
-                                    : BuildBrowserCallbackHtml(false, "Signed in to AllaLia",
-                                        "Your Google account is connected. You can close this browser tab and return to AllaLia.");
-
-                                // The browser gets its page before the tokens are handed to the
-                                // app, so the tab shows a result even if the form is busy.
-                                WriteHttpResponse(stream, 200, "OK", "text/html", html);
-
-                                // The tokens are JSON-escaped before being inlined into script, so
-                                // quotes and backslashes inside a token cannot end the string
-                                // literal.
-                                string jsonPayload = cancelled
-                                    ? "{\"cancelled\":true}"
-                                    : "{\"idToken\":" + EscapeJsonString(idToken) + ",\"accessToken\":" + EscapeJsonString(accessToken) + "}";
-
-                                // Runs on the accept thread. BeginInvoke marshals the WebView work
-                                // onto the UI thread, and the IsDisposed check avoids posting to a
-                                // form that has already been torn down.
-                                if (!this.IsDisposed)
-                                {
-                                    this.BeginInvoke((System.Action)(() =>
+                                    if (!pathAndQuery.StartsWith("/auth-callback", StringComparison.OrdinalIgnoreCase))
                                     {
-                                        RestoreFromTray(null);
-                                        if (_webView != null && _webView.CoreWebView2 != null)
-                                        {
-                                            _webView.CoreWebView2.ExecuteScriptAsync(
-                                                "window.__gtCompleteDesktopAuth && window.__gtCompleteDesktopAuth(" + jsonPayload + ");");
-                                        }
-                                    }));
-                                }
+                                        WriteHttpResponse(stream, 404, "Not Found", "text/plain", "Not found");
+                                        // Requests to other paths, such as a browser asking for a
+                                        // favicon, get a 404 and do not end the flow. The listener
+                                        // waits for the real callback.
+                                        continue;
+                                    }
 
-                                // Only the first valid callback is delivered. After it, the
-                                // listener is cleared and the loop ends.
-                                StopAuthListener();
-                                break;
+                                    Dictionary<string, string> fields = ParseFormEncoded(rawPayload);
+                                    string queryState = fields.ContainsKey("state") ? fields["state"] : "";
+                                    // The callback must echo the random state issued for this flow. An
+                                    // ordinal match is required, and a mismatch is rejected without
+                                    // ending the listener.
+                                    if (!string.Equals(queryState, state, StringComparison.Ordinal))
+                                    {
+                                        WriteHttpResponse(stream, 400, "Bad Request", "text/plain", "Invalid state");
+                                        continue;
+                                    }
+
+                                    bool cancelled = fields.ContainsKey("cancelled") && fields["cancelled"] == "1";
+                                    string idToken = fields.ContainsKey("idToken") ? fields["idToken"] : "";
+                                    string accessToken = fields.ContainsKey("accessToken") ? fields["accessToken"] : "";
+
+                                    string html = cancelled
+                                        ? BuildBrowserCallbackHtml(true, "Sign-in Cancelled",
+                                            "You cancelled sign-in. You can return to AllaLia and try again anytime.")
+                                        : BuildBrowserCallbackHtml(false, "Signed in to AllaLia",
+                                            "Your Google account is connected. You can close this browser tab and return to AllaLia.");
+
+                                    // The browser gets its page before the tokens are handed to the
+                                    // app, so the tab shows a result even if the form is busy.
+                                    WriteHttpResponse(stream, 200, "OK", "text/html", html);
+
+                                    // The tokens are JSON-escaped before being inlined into script, so
+                                    // quotes and backslashes inside a token cannot end the string
+                                    // literal.
+                                    string jsonPayload = cancelled
+                                        ? "{\"cancelled\":true}"
+                                        : "{\"idToken\":" + EscapeJsonString(idToken) + ",\"accessToken\":" + EscapeJsonString(accessToken) + "}";
+
+                                    // Runs on the accept thread. BeginInvoke marshals the WebView work
+                                    // onto the UI thread, and the IsDisposed check avoids posting to a
+                                    // form that has already been torn down.
+                                    if (!this.IsDisposed)
+                                    {
+                                        this.BeginInvoke((System.Action)(() =>
+                                        {
+                                            RestoreFromTray(null);
+                                            if (_webView != null && _webView.CoreWebView2 != null)
+                                            {
+                                                _webView.CoreWebView2.ExecuteScriptAsync(
+                                                    "window.__gtCompleteDesktopAuth && window.__gtCompleteDesktopAuth(" + jsonPayload + ");");
+                                            }
+                                        }));
+                                    }
+
+                                    // Only the first valid callback is delivered. After it, the
+                                    // listener is cleared and the loop ends.
+                                    StopAuthListener();
+                                    break;
+                                }
+                            }
+                            catch (IOException)
+                            {
                             }
                         }
                     }
@@ -1322,10 +1331,11 @@ namespace TorneDex
         {
             try
             {
-                // When maximized, minimized or fullscreen, RestoreBounds gives the normal-state
-                // rectangle to save instead of the current bounds.
-                Rectangle bounds = WindowState == FormWindowState.Normal && !_isFullscreen ? Bounds : RestoreBounds;
-                bool maximized = WindowState == FormWindowState.Maximized;
+                // When maximized or minimized, RestoreBounds gives the normal-state rectangle to
+                // save instead of the current bounds. A fullscreen window is Normal and covers the
+                // monitor, so the state and bounds from before fullscreen are saved.
+                Rectangle bounds = _isFullscreen ? _preFsBounds : WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
+                bool maximized = (_isFullscreen ? _preFsWindowState : WindowState) == FormWindowState.Maximized;
                 string json =
                     "{\"x\":" + bounds.X +
                     ",\"y\":" + bounds.Y +
