@@ -160,7 +160,12 @@ namespace GalnoNo
                 {
                     if (stream != null)
                     {
-                        return Image.FromStream(stream);
+                        // GDI+ needs an image's stream open for as long as the image lives; this
+                        // one closes on return, so a copy that owns its pixels is returned.
+                        using (Image image = Image.FromStream(stream))
+                        {
+                            return new Bitmap(image);
+                        }
                     }
                 }
             }
@@ -389,8 +394,8 @@ namespace GalnoNo
             DrawUtil.DrawRoundedRect(g, Theme.BorderSubtle, badge, 9, 1f);
             using (Font fb = new Font("Segoe UI", 7.5f, FontStyle.Bold))
             using (SolidBrush bb = new SolidBrush(Theme.TextSecondary))
+            using (StringFormat sfb = new StringFormat())
             {
-                StringFormat sfb = new StringFormat();
                 sfb.Alignment = StringAlignment.Center;
                 sfb.LineAlignment = StringAlignment.Center;
                 g.DrawString("v" + AppVersion, fb, bb, badge, sfb);
@@ -430,8 +435,8 @@ namespace GalnoNo
 
                 using (Font f = new Font("Segoe UI", 22f, FontStyle.Bold))
                 using (SolidBrush b = new SolidBrush(Theme.PrimaryRed))
+                using (StringFormat sf = new StringFormat())
                 {
-                    StringFormat sf = new StringFormat();
                     sf.Alignment = StringAlignment.Center;
                     g.DrawString(_statusPct + "%", f, b, cx, S(310), sf);
                 }
@@ -482,8 +487,8 @@ namespace GalnoNo
         {
             using (Font f = new Font("Segoe UI", sizePt, FontStyle.Bold))
             using (SolidBrush br = new SolidBrush(Theme.TextPrimary))
+            using (StringFormat sf = new StringFormat())
             {
-                StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Center;
                 g.DrawString(text, f, br, Width / 2f, y, sf);
             }
@@ -493,8 +498,8 @@ namespace GalnoNo
         {
             using (Font f = new Font("Segoe UI", 9.8f, FontStyle.Regular))
             using (SolidBrush br = new SolidBrush(Theme.TextSecondary))
+            using (StringFormat sf = new StringFormat())
             {
-                StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Center;
                 RectangleF r = new RectangleF((Width - maxW) / 2f, y, maxW, S(90));
                 g.DrawString(text, f, br, r, sf);
@@ -505,8 +510,8 @@ namespace GalnoNo
         {
             using (Font f = new Font("Segoe UI", 8.2f, FontStyle.Regular))
             using (SolidBrush br = new SolidBrush(Theme.TextMuted))
+            using (StringFormat sf = new StringFormat())
             {
-                StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Center;
                 RectangleF r = new RectangleF(S(32), y, Width - S(64), S(20));
                 // EllipsisPath shortens a long install path in the middle and keeps the folder
@@ -560,8 +565,8 @@ namespace GalnoNo
 
             using (Font f = new Font("Segoe UI", 7.8f, FontStyle.Bold))
             using (SolidBrush b = new SolidBrush(accent))
+            using (StringFormat sf = new StringFormat())
             {
-                StringFormat sf = new StringFormat();
                 sf.Alignment = StringAlignment.Center;
                 sf.LineAlignment = StringAlignment.Center;
                 g.DrawString(text, f, b, r, sf);
