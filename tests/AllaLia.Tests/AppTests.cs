@@ -279,6 +279,8 @@ namespace AllaLia.Tests
             Form box = null;
             Run.Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "AllaLia" && !(f is MainForm) && f.Visible)) != null);
             Run.On(box, box.Close);
+            // Mono's modal loop swallows an exit that runs inside it: QUIT waits until it has ended.
+            Run.Until(() => !box.IsHandleCreated);
         }
     }
 }
