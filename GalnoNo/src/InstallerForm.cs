@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -145,7 +144,7 @@ namespace GalnoNo
             catch
             {
             }
-            return System.Drawing.SystemIcons.Application;
+            return SystemIcons.Application;
         }
 
         /// <summary>

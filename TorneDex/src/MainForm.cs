@@ -18,7 +18,7 @@ using System.Diagnostics;
 
 namespace TorneDex
 {
-    internal class MainForm : System.Windows.Forms.Form
+    internal class MainForm : Form
     {
         private const string HomeUrl = "https://allalia.example/";
         private const uint ID_THUMB_PREV = 1001;
@@ -115,7 +115,7 @@ namespace TorneDex
             _thumbButtonsAdded = false;
         }
 
-        protected override void WndProc(ref System.Windows.Forms.Message m)
+        protected override void WndProc(ref Message m)
         {
             // RegisterWindowMessage returns 0 on failure, so the check on 0 prevents matching a
             // message with id 0. This message arrives each time Explorer recreates the taskbar
@@ -181,7 +181,7 @@ namespace TorneDex
                     // Glyph coordinates are designed on a 24-unit grid and scaled to the actual
                     // size. For example, at size 20 the scale is 0.833, so 12 units become 10
                     // pixels.
-                    float scale = (float)size / 24f;
+                    float scale = size / 24f;
                     using (SolidBrush brush = new SolidBrush(Color.White))
                     {
                         if (kind == "play")
@@ -411,9 +411,7 @@ namespace TorneDex
                 // playback continues while the window is hidden in the tray.
                 CoreWebView2EnvironmentOptions envOptions = new CoreWebView2EnvironmentOptions(webView2Args, null, null, false, null);
                 // A fixed user data folder keeps the site's cookies and storage across runs.
-                CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, AppPaths.WebViewUserDataDir, envOptions);
-
-                _webViewEnv = env;
+                _webViewEnv = await CoreWebView2Environment.CreateAsync(null, AppPaths.WebViewUserDataDir, envOptions);
                 await _webView.EnsureCoreWebView2Async(_webViewEnv);
 
                 CoreWebView2 core = _webView.CoreWebView2;
@@ -847,7 +845,7 @@ namespace TorneDex
                                     // form that has already been torn down.
                                     if (!this.IsDisposed)
                                     {
-                                        this.BeginInvoke((System.Action)(() =>
+                                        this.BeginInvoke((Action)(() =>
                                         {
                                             RestoreFromTray(null);
                                             if (_webView != null && _webView.CoreWebView2 != null)
@@ -934,8 +932,7 @@ namespace TorneDex
                 try
                 {
                     var popupForm = new AuthPopupForm(_webViewEnv, _appIcon);
-                    CoreWebView2 newWindow = await popupForm.InitializePopupAsync();
-                    e.NewWindow = newWindow;
+                    e.NewWindow = await popupForm.InitializePopupAsync();
                 }
                 catch
                 {
@@ -1240,7 +1237,7 @@ namespace TorneDex
                                 string msg = reader.ReadToEnd();
                                 if (!this.IsDisposed)
                                 {
-                                    this.BeginInvoke((System.Action)(() =>
+                                    this.BeginInvoke((Action)(() =>
                                     {
                                         if (string.Equals(msg, "QUIT", StringComparison.OrdinalIgnoreCase))
                                         {
@@ -1365,7 +1362,7 @@ namespace TorneDex
                 // int.MinValue marks a missing x or y. Saved bounds are used only if they meet the
                 // minimum size and overlap some screen's working area, so the window cannot reopen
                 // off-screen.
-                if (w >= 880 && h >= 560 && x != int.MinValue && y != int.MinValue)
+                if (w >= MinimumSize.Width && h >= MinimumSize.Height && x != int.MinValue && y != int.MinValue)
                 {
                     Rectangle desired = new Rectangle(x, y, w, h);
                     foreach (Screen screen in Screen.AllScreens)

@@ -1,7 +1,8 @@
 using System;
-using System.Runtime.InteropServices;
+using System.IO.Pipes;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace TorneDex
 {
@@ -50,9 +51,9 @@ namespace TorneDex
                 }
 
                 EmbeddedResources.Initialize();
-                System.Windows.Forms.Application.EnableVisualStyles();
-                System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-                System.Windows.Forms.Application.Run(new MainForm(startUrl, openDevTools));
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.Run(new MainForm(startUrl, openDevTools));
             }
         }
 
@@ -60,7 +61,7 @@ namespace TorneDex
         {
             try
             {
-                using (System.IO.Pipes.NamedPipeClientStream pipe = new System.IO.Pipes.NamedPipeClientStream(".", "AllaLia_Desktop_IPC_Pipe", System.IO.Pipes.PipeDirection.Out))
+                using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "AllaLia_Desktop_IPC_Pipe", PipeDirection.Out))
                 {
                     // Waits at most 1500 ms for the running copy's pipe server; on timeout or any
                     // pipe error the exception is swallowed and this launch exits silently.
@@ -78,7 +79,7 @@ namespace TorneDex
                         payload = "OPEN|" + url;
                     }
 
-                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(payload);
+                    byte[] bytes = Encoding.UTF8.GetBytes(payload);
                     pipe.Write(bytes, 0, bytes.Length);
                     pipe.Flush();
                 }
