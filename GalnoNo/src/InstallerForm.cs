@@ -80,7 +80,7 @@ namespace GalnoNo
         private FlatButton _btnErrorClose;
         private string _errorMessage = "";
 
-        private float _dpi = 1.0f;
+        private float _dpiScale = 1.0f;
 
         public InstallerForm(bool uninstallMode)
         {
@@ -102,7 +102,7 @@ namespace GalnoNo
             // e.g. 480 at 144 DPI gives 720.
             using (Graphics g = this.CreateGraphics())
             {
-                _dpi = g.DpiX / 96.0f;
+                _dpiScale = g.DpiX / 96.0f;
             }
 
             Size = new Size(S(480), S(545));
@@ -116,7 +116,7 @@ namespace GalnoNo
         /// </summary>
         private int S(int px)
         {
-            return (int)Math.Round(px * _dpi);
+            return (int)Math.Round(px * _dpiScale);
         }
 
         protected override void OnHandleCreated(EventArgs e)
